@@ -1,0 +1,7 @@
+namespace UsbDriverTool
+{
+    public class DeviceRecord
+    {
+        public DeviceInformationSet.DeviceInfo Device;
+    }
+}

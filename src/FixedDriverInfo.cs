@@ -1,0 +1,7 @@
+namespace UsbDriverTool
+{
+    public class FixedDriverInfo
+    {
+        public string ManufacturerName;
+    }
+}
