@@ -47,22 +47,26 @@ namespace UsbDriverTool
             get
             {
                 //Signing is enabled unless it has been explicitly disabled in the registry
-                var key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Dravidor\UsbDriverTool");
-                if (key != null)
+                using (var key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Dravidor\UsbDriverTool"))
                 {
-                    object flag = key.GetValue("SignGeneratedDrivers");
-                    // Only an integer 0 disables signing. A missing key, a missing value or any
-                    // other value leaves signing enabled.
-                    if (flag is int && ((int)flag) == 0)
-                        return false;
+                    if (key != null)
+                    {
+                        object flag = key.GetValue("SignGeneratedDrivers");
+                        // Only an integer 0 disables signing. A missing key, a missing value or any
+                        // other value leaves signing enabled.
+                        if (flag is int && ((int)flag) == 0)
+                            return false;
+                    }
                 }
                 return true;
             }
             set
             {
-                var key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Dravidor\UsbDriverTool");
-                // Writing to this key makes the setting persist for the current Windows user.
-                key.SetValue("SignGeneratedDrivers", value ? 1 : 0);
+                using (var key = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Dravidor\UsbDriverTool"))
+                {
+                    // Writing to this key makes the setting persist for the current Windows user.
+                    key.SetValue("SignGeneratedDrivers", value ? 1 : 0);
+                }
             }
         }
 
@@ -343,8 +347,8 @@ namespace UsbDriverTool
                         throw new Exception(string.Format("Cannot find {0}. Please unplug the device and plug it back.", id));
                 }
 
-                // If the 30-second wait ends without a match, universalDriver is still the default
-                // SP_DRVINFO_DATA, because driverFound is not checked after the loop.
+                if (!driverFound)
+                    throw new Exception("Cannot find the new driver among the compatible drivers of the device.");
                 deviceSet.InstallSpecificDriverForDevice(di, universalDriver, formHandle);
                 CleanupUnusedInfFiles();
             }
