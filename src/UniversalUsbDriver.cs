@@ -107,9 +107,9 @@ namespace UsbDriverTool
             string name = userFriendlyDeviceName;
             // The search starts at index 1 so a name that begins with "(" is kept whole. For "Foo
             // Device (COM3)" the result is "Foo Device".
-            int k2 = name.IndexOf('(', 1);
-            if (k2 != -1)
-                name = name.Substring(0, k2).TrimEnd();
+            int bracketIndex = name.IndexOf('(', 1);
+            if (bracketIndex != -1)
+                name = name.Substring(0, bracketIndex).TrimEnd();
 
             replacementDictionary["$$DEVICE_NAME$$"] = name + " (" + UniversalDriverName + ")";
             replacementDictionary["$$PROVIDER_NAME$$"] = ManufacturerName;
