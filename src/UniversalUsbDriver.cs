@@ -208,8 +208,8 @@ namespace UsbDriverTool
             {
                 // The system INF folder is found as the "inf" folder next to the system directory,
                 // for example C:\Windows\inf.
-                var infDir = Directory.GetFiles(Path.Combine(Path.GetDirectoryName(Environment.SystemDirectory), "inf"), "oem*.inf");
-                foreach (string path in infDir)
+                var infFiles = Directory.GetFiles(Path.Combine(Path.GetDirectoryName(Environment.SystemDirectory), "inf"), "oem*.inf");
+                foreach (string path in infFiles)
                 {
                     // A file that cannot be read or uninstalled is skipped so the remaining files
                     // are still processed.
